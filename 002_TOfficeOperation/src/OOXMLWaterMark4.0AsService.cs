@@ -43,7 +43,7 @@ namespace TOfficeOperation
         /// An object of type <c>ulong</c>
         /// Status Code
         ///</returns>
-        static ulong TaskProcessingOne(string strPath, OOInterface operation, WaterMarkInfoList wmInfo0)
+        internal static ulong TaskProcessingOne(string strPath, OOInterface operation, WaterMarkInfoList wmInfo0)
         {
             OOXMLCoreBase     oxmlCore=null;
             ParseOfficeFormat.ole.AbsCompoundFile absWdCompondFile = null;
@@ -73,7 +73,7 @@ namespace TOfficeOperation
 
                 // Excel files get an image in place of a VML watermark. Testing showed Excel files
                 // would not open when a VML watermark was written, so this choice is fixed here.
-                if (wmInfo[0].Type == TargetElementType.VML)          //测试发现，excel必须把VML的水印换成图片才能打开，所以此处代码就写死了
+                if (wmInfo[0].Type == TargetElementType.vml)          //测试发现，excel必须把VML的水印换成图片才能打开，所以此处代码就写死了
                     wmInfo[0].Type = TargetElementType.image;
             }
             else if (type == FileType.WORD97)
@@ -192,7 +192,7 @@ namespace TOfficeOperation
         /// An object of type <c>ulong</c>
         /// Status Code
         ///</returns>
-        static ulong TaskProcessingPro(string strFilePath, OOInterface operation, ref CustomPropertyList listPros)
+        internal static ulong TaskProcessingPro(string strFilePath, OOInterface operation, ref CustomPropertyList listPros)
         {
             ulong status = ErrCodeDefine.NOERROR;
             OOXMLCoreBase oxmlCore = null;
@@ -338,7 +338,7 @@ namespace TOfficeOperation
         /// An object of type <c>ulong</c>
         /// Status Code
         ///</returns>
-        static ulong GetAllWaterMark(string strFilePath, out WorkSpaceInfoList listWorkSpace)
+        internal static ulong GetAllWaterMark(string strFilePath, out WorkSpaceInfoList listWorkSpace)
         {
             ulong status = ErrCodeDefine.NOERROR;
             // Set first so that callers see null on every failure path, including an unknown file
@@ -598,10 +598,10 @@ namespace TOfficeOperation
                                                                 {
                                                                     Console.WriteLine("watermark name = {0} type ={1}", wtInfo.Name, wtInfo.Type);
                                                                     Console.WriteLine("coor x = {0} coor y ={1}", wtInfo.Coor.X, wtInfo.Coor.Y);
-                                                                    Console.WriteLine("size width = {0} size width ={1}", wtInfo.Size.Width, wtInfo.Size.Height);
+                                                                    Console.WriteLine("size width = {0} size height ={1}", wtInfo.Size.Width, wtInfo.Size.Height);
                                                                     Logger.Instance.Error("watermark name = {0} type ={1}", wtInfo.Name, wtInfo.Type);
                                                                     Logger.Instance.Error("coor x = {0} coor y ={1}", wtInfo.Coor.X, wtInfo.Coor.Y);
-                                                                    Logger.Instance.Error("size width = {0} size width ={1}", wtInfo.Size.Width, wtInfo.Size.Height);
+                                                                    Logger.Instance.Error("size width = {0} size height ={1}", wtInfo.Size.Width, wtInfo.Size.Height);
 
                                                                     if (wtInfo.Type == TargetElementType.text || wtInfo.Type == TargetElementType.vml || wtInfo.Type == TargetElementType.textart)
                                                                     {
@@ -759,7 +759,7 @@ namespace TOfficeOperation
                                                             {
                                                                 result = TOfficeOperationMgr.ChangeEmbedFile(file, dist, src);
                                                                 Console.WriteLine("{0} 执行结果 {1:x}", file, result);
-                                                                Logger.Instance.Error("{0} 执行结果 {1:x}", odata.Path, result);
+                                                                Logger.Instance.Error("{0} 执行结果 {1:x}", file, result);
                                                             }
                                                         }
                                                     }
