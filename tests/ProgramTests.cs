@@ -115,7 +115,9 @@ public class ProgramTests : IDisposable
     public void UnknownFileAndBinaryWatermark_GiveTheirCodes()
     {
         string wm = "<watermarks><watermark name=\"w\" text=\"X\"/></watermarks>";
-        string output = RunList("setwatermark", wm, Write("notes.txt", "plain text"), Copy("sample.doc"));
+        Write("notes.txt", "plain text");
+        Copy("sample.doc");
+        string output = RunList("setwatermark", wm, m_dir);     // a folder in the list is scanned
         Assert.Contains("notes.txt 执行结果 e8071004", output);
         Assert.Contains("sample.doc 执行结果 e8071005", output);
     }

@@ -88,33 +88,22 @@ namespace TOfficeOperationCore
     {
         public static readonly Logger Instance = new Logger();
         static readonly object m_lock = new object();
-        static StreamWriter m_writer;
+        static string m_path;
         static bool m_bMiniLog;
         static uint m_unneedLogType;
 
         public static void Start(bool miniLog, uint unneedLogType)
         {
-            lock (m_lock)
-            {
-                m_writer?.Dispose();
-                string dir = Path.Combine(AppContext.BaseDirectory, "log");
-                Directory.CreateDirectory(dir);
-                m_writer = new StreamWriter(new FileStream(Path.Combine(dir, "OOXMLWaterMark.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) { AutoFlush = true };
-                m_bMiniLog = miniLog;
-                m_unneedLogType = unneedLogType;
-            }
+            string dir = Path.Combine(AppContext.BaseDirectory, "log");
+            Directory.CreateDirectory(dir);
+            m_bMiniLog = miniLog;
+            m_unneedLogType = unneedLogType;
+            m_path = Path.Combine(dir, "OOXMLWaterMark.log");
         }
 
-        public static bool IsStart() { return m_writer != null; }
+        public static bool IsStart() { return m_path != null; }
 
-        public static void Stop()
-        {
-            lock (m_lock)
-            {
-                m_writer?.Dispose();
-                m_writer = null;
-            }
-        }
+        public static void Stop() { m_path = null; }
 
         public void Info(string format, params object[] args)
         {
@@ -128,11 +117,13 @@ namespace TOfficeOperationCore
                 Write("ERROR", format, args);
         }
 
+        // Opened for each line, so that several processes can share the file.
         void Write(string level, string format, object[] args)
         {
             lock (m_lock)
             {
-                m_writer?.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}", DateTime.Now, level, OOCommon.StringFormat(format, args));
+                if (m_path != null)
+                    File.AppendAllText(m_path, OOCommon.StringFormat("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}\n", DateTime.Now, level, OOCommon.StringFormat(format, args)));
             }
         }
     }
