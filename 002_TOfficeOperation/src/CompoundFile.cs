@@ -16,7 +16,6 @@ namespace ParseOfficeFormat.ole
     // The 97 binary formats; custom properties through HPSF (DocumentSummaryInformation's user-defined section).
     public abstract class AbsCompoundFile
     {
-        protected const string WMPrefix = "OOXMLWM_";
         protected POIFSFileSystem m_fs;
         protected DocumentSummaryInformation m_dsi;
         protected bool m_bChanged;
@@ -108,7 +107,7 @@ namespace ParseOfficeFormat.ole
 
         protected static WorkSpaceInfoList OneWorkSpace()
         {
-            return new WorkSpaceInfoList { new WorkSpaceInfo { Name = "document", Size = new WaterMarkSize(841.9, 595.3) } };
+            return new WorkSpaceInfoList { new WorkSpaceInfo { Name = "document", Size = OOXMLCoreBase.A4 } };
         }
     }
 
@@ -147,7 +146,7 @@ namespace ParseOfficeFormat.ole
         {
             WorkSpaceInfoList list = new WorkSpaceInfoList();
             for (int i = 0; i < m_wb.NumberOfSheets; ++i)
-                list.Add(new WorkSpaceInfo { Name = m_wb.GetSheetName(i), Index = i, Size = new WaterMarkSize(841.9, 595.3) });
+                list.Add(new WorkSpaceInfo { Name = m_wb.GetSheetName(i), Index = i, Size = OOXMLCoreBase.A4 });
             return list;
         }
 
@@ -173,12 +172,13 @@ namespace ParseOfficeFormat.ole
         {
             ISheet sheet = m_wb.GetSheetAt(ws.Index);
             HSSFPatriarch patriarch = (HSSFPatriarch)sheet.CreateDrawingPatriarch();
+            Func<int, double> cols = c => ColumnWidth(sheet, c), rows = r => RowHeight(sheet, r);
             foreach (WaterMarkInfo wm in ws.WaterMarks)
             {
-                ToCell(c => ColumnWidth(sheet, c), wm.Coor.X, 1024, out int col1, out int dx1);
-                ToCell(c => ColumnWidth(sheet, c), wm.Coor.X + wm.Size.Width, 1024, out int col2, out int dx2);
-                ToCell(r => RowHeight(sheet, r), wm.Coor.Y, 256, out int row1, out int dy1);
-                ToCell(r => RowHeight(sheet, r), wm.Coor.Y + wm.Size.Height, 256, out int row2, out int dy2);
+                ToCell(cols, wm.Coor.X, 1024, out int col1, out int dx1);
+                ToCell(cols, wm.Coor.X + wm.Size.Width, 1024, out int col2, out int dx2);
+                ToCell(rows, wm.Coor.Y, 256, out int row1, out int dy1);
+                ToCell(rows, wm.Coor.Y + wm.Size.Height, 256, out int row2, out int dy2);
                 HSSFClientAnchor anchor = new HSSFClientAnchor(dx1, dy1, dx2, dy2, col1, row1, col2, row2);
                 HSSFSimpleShape shape;
                 if (wm.Type == TargetElementType.image)
@@ -204,7 +204,7 @@ namespace ParseOfficeFormat.ole
                 }
                 // NPOI leaves HSSFShape.Name's setter unimplemented: set the shape-name property through its protected SetPropertyValue.
                 typeof(HSSFShape).GetMethod("SetPropertyValue", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(shape,
-                    new object[] { new EscherComplexProperty(EscherProperties.GROUPSHAPE__SHAPENAME, true, Encoding.Unicode.GetBytes(WMPrefix + wm.Name + "\0")) });
+                    new object[] { new EscherComplexProperty(EscherProperties.GROUPSHAPE__SHAPENAME, true, Encoding.Unicode.GetBytes(OOXMLCoreBase.WMPrefix + wm.Name + "\0")) });
             }
             m_bChanged = true;
             return ErrCodeDefine.NOERROR;
@@ -213,7 +213,7 @@ namespace ParseOfficeFormat.ole
         public override ulong DeleteWaterMark(WorkSpaceInfo ws)
         {
             HSSFPatriarch patriarch = (HSSFPatriarch)m_wb.GetSheetAt(ws.Index).DrawingPatriarch;
-            foreach (HSSFShape shape in patriarch?.Children.Where(s => ws.WaterMarks.Any(wm => NameOf(s) == WMPrefix + wm.Name)).ToList() ?? new())
+            foreach (HSSFShape shape in patriarch?.Children.Where(s => ws.WaterMarks.Any(wm => NameOf(s) == OOXMLCoreBase.WMPrefix + wm.Name)).ToList() ?? new())
             {
                 patriarch.RemoveShape(shape);
                 m_bChanged = true;
@@ -227,18 +227,19 @@ namespace ParseOfficeFormat.ole
             foreach (WorkSpaceInfo ws in list)
             {
                 ISheet sheet = m_wb.GetSheetAt(ws.Index);
+                Func<int, double> cols = c => ColumnWidth(sheet, c), rows = r => RowHeight(sheet, r);
                 ws.WaterMarks = new WaterMarkInfoList();
-                foreach (HSSFSimpleShape shape in ((HSSFPatriarch)sheet.DrawingPatriarch)?.Children.OfType<HSSFSimpleShape>().Where(s => NameOf(s)?.StartsWith(WMPrefix) == true) ?? [])
+                foreach (HSSFSimpleShape shape in ((HSSFPatriarch)sheet.DrawingPatriarch)?.Children.OfType<HSSFSimpleShape>().Where(s => NameOf(s)?.StartsWith(OOXMLCoreBase.WMPrefix) == true) ?? [])
                 {
                     HSSFClientAnchor a = (HSSFClientAnchor)shape.Anchor;
-                    double x = ToPoints(c => ColumnWidth(sheet, c), a.Col1, a.Dx1, 1024), y = ToPoints(r => RowHeight(sheet, r), a.Row1, a.Dy1, 256);
+                    double x = ToPoints(cols, a.Col1, a.Dx1, 1024), y = ToPoints(rows, a.Row1, a.Dy1, 256);
                     WaterMarkInfo wm = new WaterMarkInfo
                     {
-                        Name = NameOf(shape).Substring(WMPrefix.Length),
+                        Name = NameOf(shape).Substring(OOXMLCoreBase.WMPrefix.Length),
                         Type = shape is HSSFPicture ? TargetElementType.image : TargetElementType.text,
                         Unit = Unit.Excel,
                         Coor = new WaterMarkCoor { X = x, Y = y },
-                        Size = new WaterMarkSize(ToPoints(r => RowHeight(sheet, r), a.Row2, a.Dy2, 256) - y, ToPoints(c => ColumnWidth(sheet, c), a.Col2, a.Dx2, 1024) - x)
+                        Size = new WaterMarkSize(ToPoints(rows, a.Row2, a.Dy2, 256) - y, ToPoints(cols, a.Col2, a.Dx2, 1024) - x)
                     };
                     if (shape is HSSFTextbox && shape.String is HSSFRichTextString text && text.Length > 0)
                     {

@@ -24,7 +24,8 @@ namespace TOfficeOperationCore
     // VML shape id); no other shape is touched.
     public abstract class OOXMLCoreBase
     {
-        protected const string WMPrefix = "OOXMLWM_";
+        internal const string WMPrefix = "OOXMLWM_";
+        internal static readonly WaterMarkSize A4 = new WaterMarkSize(841.9, 595.3);
         protected const string NsDecl = "xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" "
             + "xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" "
             + "xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" "
@@ -135,7 +136,8 @@ namespace TOfficeOperationCore
             OpenXmlPart part = GetWaterMarkPart(ws, false);
             if (part == null)
                 return ErrCodeDefine.NOERROR;
-            foreach (OpenXmlElement e in FindWaterMarks(part).Where(e => ws.WaterMarks.Any(wm => wm.Name == ReadWaterMark(e).Name)))
+            HashSet<string> names = ws.WaterMarks.Select(wm => wm.Name).ToHashSet();
+            foreach (OpenXmlElement e in FindWaterMarks(part).Where(e => names.Contains(ReadWaterMark(e).Name)))
             {
                 foreach (OpenXmlAttribute rel in e.Descendants().SelectMany(d => d.GetAttributes()).Where(a => a.NamespaceUri == "http://schemas.openxmlformats.org/officeDocument/2006/relationships"))
                     part.DeletePart(rel.Value);
@@ -414,7 +416,7 @@ namespace TOfficeOperationCore
             WorkSpaceInfoList list = new WorkSpaceInfoList();
             List<S.Sheet> sheets = Sheets;
             for (int i = 0; i < sheets.Count; ++i)
-                list.Add(new WorkSpaceInfo { Name = sheets[i].Name, Index = i, Size = new WaterMarkSize(841.9, 595.3) });
+                list.Add(new WorkSpaceInfo { Name = sheets[i].Name, Index = i, Size = A4 });
             return list;
         }
 
