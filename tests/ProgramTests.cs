@@ -63,6 +63,7 @@ public class ProgramTests : IDisposable
     {
         Assert.True(ClrFunctions.RegexIsMatch("order-42", @"\d+$"));
         Assert.False(ClrFunctions.RegexIsMatch("order", @"\d+$"));
+        Assert.False(ClrFunctions.RegexIsMatch(null, @"\d+$"));     // SQL NULL
     }
 
     [Theory]

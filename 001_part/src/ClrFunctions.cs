@@ -7,8 +7,8 @@ public class ClrFunctions
     [SqlFunction()]
     public static bool RegexIsMatch(string ValidString, string ValidPatten)
     {
-        // Null input or pattern makes Regex.IsMatch throw; no partial-match anchoring is added.
-        if (Regex.IsMatch(ValidString, ValidPatten))
+        // SQL NULL input or pattern arrives as null and gives false; no partial-match anchoring is added.
+        if (ValidString != null && ValidPatten != null && Regex.IsMatch(ValidString, ValidPatten))
         {
             return true;
         }

@@ -109,34 +109,45 @@ namespace TOfficeOperation
                 if(status!=ErrCodeDefine.NOERROR)
                     return status;
 
-                // Each workspace gets its own clone of the watermark list, so changes made while
-                // handling one workspace do not carry over to the next.
-                foreach (WorkSpaceInfo wsinfo in (WorkSpaceInfoList)oxmlCore.GetWorkSpaceInfo().Clone())
+                try
                 {
-                    wsinfo.WaterMarks = (WaterMarkInfoList)wmInfo.Clone();
+                    try
+                    {
+                        // Each workspace gets its own clone of the watermark list, so changes made while
+                        // handling one workspace do not carry over to the next.
+                        foreach (WorkSpaceInfo wsinfo in (WorkSpaceInfoList)oxmlCore.GetWorkSpaceInfo().Clone())
+                        {
+                            wsinfo.WaterMarks = (WaterMarkInfoList)wmInfo.Clone();
 
-                    if (operation == OOInterface.setwatermark)
-                        status = oxmlCore.SetWaterMark(wsinfo);
-                    else if (operation == OOInterface.setwatermarkex)
-                        status = oxmlCore.SetWaterMarkEx(wsinfo);
-                    else if (operation == OOInterface.replacewatermark)
-                        status = oxmlCore.ReplaceWaterMark(wsinfo);
-                    else if (operation == OOInterface.delwatermark)
-                        status = oxmlCore.DelWaterMark(wsinfo);
+                            if (operation == OOInterface.setwatermark)
+                                status = oxmlCore.SetWaterMark(wsinfo);
+                            else if (operation == OOInterface.setwatermarkex)
+                                status = oxmlCore.SetWaterMarkEx(wsinfo);
+                            else if (operation == OOInterface.replacewatermark)
+                                status = oxmlCore.ReplaceWaterMark(wsinfo);
+                            else if (operation == OOInterface.delwatermark)
+                                status = oxmlCore.DelWaterMark(wsinfo);
 
-                    // The first workspace that fails stops the loop. Close still runs, and its
-                    // result is reported only when no earlier error occurred, so the first error
-                    // wins.
-                    if (status != ErrCodeDefine.NOERROR)
-                        break;
+                            // The first workspace that fails stops the loop. Close still runs, and its
+                            // result is reported only when no earlier error occurred, so the first error
+                            // wins.
+                            if (status != ErrCodeDefine.NOERROR)
+                                break;
+                        }
+                    }
+                    finally
+                    {
+                        // Close runs even after a failing workspace or one that throws.
+                        ulong v = oxmlCore.Close();
+                        if (status == ErrCodeDefine.NOERROR)
+                            status = v;
+                    }
                 }
-
-                // Close runs even after a failing workspace. On the OOXML path, though, an
-                // exception thrown inside the loop would skip it, because there is no finally
-                // here.
-                ulong v = oxmlCore.Close();
-                if (status == ErrCodeDefine.NOERROR)
-                    status = v;
+                catch (Exception)
+                {
+                    // An exception, in the loop or in Close, gives 0xE8070004 and the batch goes on.
+                    status = 0xE8070004UL;
+                }
             }
             else
             {
@@ -145,30 +156,42 @@ namespace TOfficeOperation
                     return status;
 
                 WorkSpaceInfoList listTmp = (WorkSpaceInfoList)absWdCompondFile.GetWorkSpace().Clone();
-                foreach (WorkSpaceInfo wsinfo in listTmp)
+                try
                 {
-                    wsinfo.WaterMarks = (WaterMarkInfoList)wmInfo.Clone();
-                    ((WaterMarkInfoList)wsinfo.WaterMarks)[0].Size = new WaterMarkSize(wsinfo.Size.Height,wsinfo.Size.Width);
+                    try
+                    {
+                        foreach (WorkSpaceInfo wsinfo in listTmp)
+                        {
+                            wsinfo.WaterMarks = (WaterMarkInfoList)wmInfo.Clone();
+                            ((WaterMarkInfoList)wsinfo.WaterMarks)[0].Size = new WaterMarkSize(wsinfo.Size.Height,wsinfo.Size.Width);
 
-                    // The old binary cores have no separate Ex call, so setwatermarkex is handled
-                    // the same way as setwatermark.
-                    if (operation == OOInterface.setwatermark || operation == OOInterface.setwatermarkex)
-                        status = absWdCompondFile.SetWaterMark(wsinfo);
-                    else if (operation == OOInterface.replacewatermark)
-                        status = absWdCompondFile.ReplaceWaterMark(wsinfo);
-                    else if (operation == OOInterface.delwatermark)
-                        status = absWdCompondFile.DeleteWaterMark(wsinfo);
+                            // The old binary cores have no separate Ex call, so setwatermarkex is handled
+                            // the same way as setwatermark.
+                            if (operation == OOInterface.setwatermark || operation == OOInterface.setwatermarkex)
+                                status = absWdCompondFile.SetWaterMark(wsinfo);
+                            else if (operation == OOInterface.replacewatermark)
+                                status = absWdCompondFile.ReplaceWaterMark(wsinfo);
+                            else if (operation == OOInterface.delwatermark)
+                                status = absWdCompondFile.DeleteWaterMark(wsinfo);
 
-                    if (status != ErrCodeDefine.NOERROR)
-                        break;
+                            if (status != ErrCodeDefine.NOERROR)
+                                break;
+                        }
+                    }
+                    finally
+                    {
+                        ulong v = absWdCompondFile.Close(null,true);
+                        // Only this path clears the core reference. Both cores are used only inside this
+                        // call anyway.
+                        absWdCompondFile = null;
+                        if (status == ErrCodeDefine.NOERROR)
+                            status = v;
+                    }
                 }
-
-                ulong v = absWdCompondFile.Close(null,true);
-                // Only this path clears the core reference. Both cores are used only inside this
-                // call anyway.
-                absWdCompondFile = null;
-                if (status == ErrCodeDefine.NOERROR)
-                    status = v;
+                catch (Exception)
+                {
+                    status = 0xE8070004UL;
+                }
             }
             
             return status;
@@ -787,6 +810,12 @@ namespace TOfficeOperation
                 // One catch covers the whole run, so the first exception stops every file and
                 // interface still left.
                 Logger.Instance.Info(e.ToString());
+            }
+            finally
+            {
+                // XmlReader leaves its input open, so the stream is closed here.
+                if (fs != null)
+                    fs.Close();
             }
         }
         ///<summary>
