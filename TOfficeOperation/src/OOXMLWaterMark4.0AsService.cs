@@ -163,7 +163,7 @@ namespace TOfficeOperation
                         foreach (WorkSpaceInfo wsinfo in listTmp)
                         {
                             wsinfo.WaterMarks = (WaterMarkInfoList)wmInfo.Clone();
-                            ((WaterMarkInfoList)wsinfo.WaterMarks)[0].Size = new WaterMarkSize(wsinfo.Size.Height,wsinfo.Size.Width);
+                            wsinfo.WaterMarks[0].Size = new WaterMarkSize(wsinfo.Size.Height,wsinfo.Size.Width);
 
                             // The old binary cores have no separate Ex call, so setwatermarkex is handled
                             // the same way as setwatermark.
@@ -587,13 +587,12 @@ namespace TOfficeOperation
                                                 case OOInterface.replacewatermark:
                                                 case OOInterface.setwatermarkex:
                                             {
-                                                WaterMarkInfoList waterMarkList = new WaterMarkInfoList();
                                                 XElement watermarks = elemInterface.Element("watermarks");
-                                                waterMarkList = (WaterMarkInfoList)TaskDataProcessor.ParseWaterMarks(watermarks).Clone();
+                                                WaterMarkInfoList waterMarkList = (WaterMarkInfoList)TaskDataProcessor.ParseWaterMarks(watermarks).Clone();
 
                                                 foreach (string path in fileList)
                                                 {
-                                                    ulong result = TaskProcessingOne(path, (OOInterface)Enum.Parse(typeof(OOInterface), elem.Attribute("name").Value), waterMarkList);
+                                                    ulong result = TaskProcessingOne(path, oif, waterMarkList);
                                                     Console.WriteLine("{0} 执行结果 {1:x}", path, result);
                                                     Logger.Instance.Error("{0} 执行结果 {1:x}", path, result);
                                                 }
@@ -660,7 +659,7 @@ namespace TOfficeOperation
                                                     // listPros is passed by ref, but set and delete do
                                                     // not reassign it, so the same list is applied to
                                                     // every file.
-                                                    ulong result = TaskProcessingPro(path, (OOInterface)Enum.Parse(typeof(OOInterface), elem.Attribute("name").Value), ref listPros);
+                                                    ulong result = TaskProcessingPro(path, oif, ref listPros);
                                                     Console.WriteLine("{0} 执行结果 {1:x}", path, result);
                                                     Logger.Instance.Error("{0} 执行结果 {1:x}", path, result);
                                                 }
