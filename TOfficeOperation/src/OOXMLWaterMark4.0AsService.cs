@@ -46,7 +46,7 @@ namespace TOfficeOperation
         internal static ulong TaskProcessingOne(string strPath, OOInterface operation, WaterMarkInfoList wmInfo0)
         {
             OOXMLCoreBase     oxmlCore=null;
-            ParseOfficeFormat.ole.AbsCompoundFile absWdCompondFile = null;
+            ParseOfficeFormat.ole.AbsCompoundFile oleCore = null;
 
             // The shared watermark list is cloned for each file. Setting Unit and Type on element
             // 0 below then does not change the caller's list, which XMLRunEx reuses for every
@@ -80,16 +80,16 @@ namespace TOfficeOperation
             {
                 wmInfo[0].Unit = Unit.Word;
 
-                absWdCompondFile = new ParseOfficeFormat.ole.WordCompoundFile();
+                oleCore = new ParseOfficeFormat.ole.WordCompoundFile();
             }
             else if (type == FileType.EXCEL97)
             {
-                absWdCompondFile = new ParseOfficeFormat.ole.ExcelCompoundFile();
+                oleCore = new ParseOfficeFormat.ole.ExcelCompoundFile();
                 wmInfo[0].Unit = Unit.Excel;
             }
             else if (type == FileType.PPT97)
             {
-                absWdCompondFile = new ParseOfficeFormat.ole.PptCompoundFile();
+                oleCore = new ParseOfficeFormat.ole.PptCompoundFile();
                 wmInfo[0].Unit = Unit.Ppt;
             }
             else
@@ -97,7 +97,7 @@ namespace TOfficeOperation
 
             // Every branch above either assigns one of the two cores or returns, so this acts only
             // as a guard.
-            if (oxmlCore == null && absWdCompondFile == null)
+            if (oxmlCore == null && oleCore == null)
             {
                 return 0xE807FFFFUL;
             }
@@ -151,11 +151,11 @@ namespace TOfficeOperation
             }
             else
             {
-                status = absWdCompondFile.open(strPath, false);
+                status = oleCore.open(strPath, false);
                 if (status != ErrCodeDefine.NOERROR)
                     return status;
 
-                WorkSpaceInfoList listTmp = (WorkSpaceInfoList)absWdCompondFile.GetWorkSpace().Clone();
+                WorkSpaceInfoList listTmp = (WorkSpaceInfoList)oleCore.GetWorkSpace().Clone();
                 try
                 {
                     try
@@ -168,11 +168,11 @@ namespace TOfficeOperation
                             // The old binary cores have no separate Ex call, so setwatermarkex is handled
                             // the same way as setwatermark.
                             if (operation == OOInterface.setwatermark || operation == OOInterface.setwatermarkex)
-                                status = absWdCompondFile.SetWaterMark(wsinfo);
+                                status = oleCore.SetWaterMark(wsinfo);
                             else if (operation == OOInterface.replacewatermark)
-                                status = absWdCompondFile.ReplaceWaterMark(wsinfo);
+                                status = oleCore.ReplaceWaterMark(wsinfo);
                             else if (operation == OOInterface.delwatermark)
-                                status = absWdCompondFile.DeleteWaterMark(wsinfo);
+                                status = oleCore.DeleteWaterMark(wsinfo);
 
                             if (status != ErrCodeDefine.NOERROR)
                                 break;
@@ -180,10 +180,10 @@ namespace TOfficeOperation
                     }
                     finally
                     {
-                        ulong v = absWdCompondFile.Close(null,true);
+                        ulong v = oleCore.Close(null,true);
                         // Only this path clears the core reference. Both cores are used only inside this
                         // call anyway.
-                        absWdCompondFile = null;
+                        oleCore = null;
                         if (status == ErrCodeDefine.NOERROR)
                             status = v;
                     }
@@ -712,20 +712,20 @@ namespace TOfficeOperation
                                                         foreach (var file in filePathList)
                                                         {
                                                             string f = Path.GetFileName(file);
-                                                            string dist = odata.DirPath;
+                                                            string dir = odata.DirPath;
                                                             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                                                             {
-                                                                dist += "\\" + f;
+                                                                dir += "\\" + f;
                                                             }
                                                             else
                                                             {
-                                                                dist += "/" + f;
+                                                                dir += "/" + f;
                                                             }
-                                                            if (!Directory.Exists(dist))
+                                                            if (!Directory.Exists(dir))
                                                             {
-                                                                Directory.CreateDirectory(dist);
+                                                                Directory.CreateDirectory(dir);
                                                             }
-                                                            result = TOfficeOperationMgr.GetAllEmbedFile(file, dist);
+                                                            result = TOfficeOperationMgr.GetAllEmbedFile(file, dir);
                                                             Console.WriteLine("{0} 执行结果 {1:x}", file, result);
                                                             Logger.Instance.Error("{0} 执行结果 {1:x}", file, result);
                                                         }
@@ -761,25 +761,25 @@ namespace TOfficeOperation
                                                         foreach (var file in filePathList)
                                                         {
                                                             string f=Path.GetFileName(file);
-                                                            string dist = odata.DirPath;
-                                                            string src = odata.DstPath;
+                                                            string dir = odata.DirPath;
+                                                            string dst = odata.DstPath;
                                                             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                                                             {
-                                                                dist += "\\" + f;
-                                                                src += "\\" + f;
+                                                                dir += "\\" + f;
+                                                                dst += "\\" + f;
                                                             }
                                                             else
                                                             {
-                                                                dist += "/" + f;
-                                                                src += "/" + f;
+                                                                dir += "/" + f;
+                                                                dst += "/" + f;
                                                             }
 
                                                             // In the multi-file case, a file is processed only
                                                             // if its per-file folder already exists. Files
                                                             // without one are skipped silently.
-                                                            if (Directory.Exists(dist))
+                                                            if (Directory.Exists(dir))
                                                             {
-                                                                result = TOfficeOperationMgr.ChangeEmbedFile(file, dist, src);
+                                                                result = TOfficeOperationMgr.ChangeEmbedFile(file, dir, dst);
                                                                 Console.WriteLine("{0} 执行结果 {1:x}", file, result);
                                                                 Logger.Instance.Error("{0} 执行结果 {1:x}", file, result);
                                                             }
